@@ -170,9 +170,9 @@ namespace RingfallSetup {
 		}
 
 		public static bool IsInside(string path, string dir) {
-			// The appended backslash keeps C:\Games\Ringfall2 from counting as inside
+			// The appended separator keeps C:\Games\Ringfall2 from counting as inside
 			// C:\Games\Ringfall. The folder itself also doesn't count as inside itself.
-			return path.StartsWith(dir.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase);
+			return path.StartsWith(dir.TrimEnd('\\') + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
 		}
 
 		// === Versions =========================================================
@@ -352,9 +352,9 @@ namespace RingfallSetup {
 			// A .new folder left by an interrupted run is cleared first.
 			if (Directory.Exists(staged)) Directory.Delete(staged, true);
 			Directory.CreateDirectory(staged);
-			// The trailing backslash makes the prefix test below match only paths strictly inside
+			// The trailing separator makes the prefix test below match only paths strictly inside
 			// .new.
-			string root = Path.GetFullPath(staged) + "\\";
+			string root = Path.GetFullPath(staged) + Path.DirectorySeparatorChar;
 			try {
 				using (ZipArchive archive = ZipFile.OpenRead(zip)) {
 					var files = new List<ZipArchiveEntry>();
