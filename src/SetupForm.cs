@@ -21,7 +21,7 @@ namespace RingfallSetup {
 		internal readonly Label Heading = new Label { Location = new Point(20, 15), Size = new Size(520, 28) };
 		readonly FlowLayoutPanel body = new FlowLayoutPanel { Location = new Point(20, 50), Size = new Size(520, 235), FlowDirection = FlowDirection.TopDown, WrapContents = false };
 		internal readonly Label Status = new Label { Location = new Point(20, 290), Size = new Size(520, 36) };
-		internal readonly ProgressBar Bar = new ProgressBar { Location = new Point(20, 328), Size = new Size(520, 18), Maximum = 100 };
+		internal readonly ProgressBar Bar = new ProgressBar { Location = new Point(20, 328), Size = new Size(520, 18) };
 		internal readonly Button Go = new Button { Location = new Point(340, 358), Size = new Size(95, 28) };
 		internal readonly Button Quit = new Button { Location = new Point(445, 358), Size = new Size(95, 28) };
 		internal readonly CheckBox AgreeBox = new CheckBox { Text = "I agree to the Terms of Service and the Privacy Policy", AutoSize = true };

@@ -36,8 +36,13 @@ namespace RingfallSetup.Tests {
 			return Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(Repo, "stubs", "release.py") + "\" \"" + string.Join("\" \"", args) + "\"") { UseShellExecute = false });
 		}
 
-		/// <summary>Moves the server to another version.</summary>
-		public static void Release(string version) { Python(Path.Combine(Root, "rel"), version).WaitForExit(); }
+		static void Release(string version) { Python(Path.Combine(Root, "rel"), version).WaitForExit(); }
+
+		/// <summary>Runs the test with the server moved to a newer version, and moves it back after.</summary>
+		public static void WithNewer(string version, Action test) {
+			Release(version);
+			try { test(); } finally { Release("1.0.0"); }
+		}
 
 		public static bool Wait(Func<bool> done, int seconds) {
 			for (var t = Stopwatch.StartNew(); !done(); Thread.Sleep(100))

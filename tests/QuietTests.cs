@@ -32,8 +32,7 @@ namespace RingfallSetup.Tests {
 		public void UpdateInstallsTheNewerVersionAndStartsTheGameUnlessNoLaunch() {
 			var c = new Case();
 			Assert.Equal(0, c.Run("/quiet", "/agree"));
-			Env.Release("1.1.0");
-			try {
+			Env.WithNewer("1.1.0", () => {
 				Assert.Equal(0, c.Run("/update", "/quiet", "/nolaunch"));
 				Assert.StartsWith("Ringfall 1.1.0", File.ReadAllText(Path.Combine(c.Dir, Core.Marker)));
 				Assert.False(Env.Wait(() => File.Exists(c.Started), 3));
@@ -41,7 +40,7 @@ namespace RingfallSetup.Tests {
 				Assert.True(Env.Wait(() => File.Exists(c.Started), 20));
 				System.Threading.Thread.Sleep(1000);
 				Assert.Single(File.ReadAllLines(c.Started));
-			} finally { Env.Release("1.0.0"); }
+			});
 		}
 
 		[Fact]

@@ -66,13 +66,10 @@ namespace RingfallSetup.Tests {
 		public void UpdatesToTheNewerVersionStartsTheGameAndCloses() {
 			var c = new Case();
 			Assert.Equal(0, c.Run("/quiet", "/agree"));
-			Env.Release("1.1.0");
-			try {
-				Window(c, f => {
-					Pump(() => f.IsDisposed);
-					Assert.Equal(0, f.ExitCode);
-				}, "/update");
-			} finally { Env.Release("1.0.0"); }
+			Env.WithNewer("1.1.0", () => Window(c, f => {
+				Pump(() => f.IsDisposed);
+				Assert.Equal(0, f.ExitCode);
+			}, "/update"));
 			Assert.StartsWith("Ringfall 1.1.0", File.ReadAllText(Path.Combine(c.Dir, Core.Marker)));
 			Assert.True(Env.Wait(() => File.Exists(c.Started), 20));
 		}
