@@ -9,6 +9,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -84,10 +85,11 @@ namespace RingfallSetup {
 
 		static string Quote(string a) {
 			// Arguments that contain a space, tab or quote, or are empty, are wrapped in quotes,
-			// with inner quotes written as \". For example, /dir=C:\My Games\Ringfall becomes
-			// "/dir=C:\My Games\Ringfall".
+			// with inner quotes written as \" and the backslashes before a quote or the closing
+			// quote doubled. For example, /dir=C:\My Games\Ringfall becomes
+			// "/dir=C:\My Games\Ringfall", and /links=D:\My Links\ becomes "/links=D:\My Links\\".
 			return a.Length > 0 && a.IndexOfAny(new[] { ' ', '\t', '"' }) < 0
-				? a : "\"" + a.Replace("\"", "\\\"") + "\"";
+				? a : "\"" + Regex.Replace(Regex.Replace(a, @"(\\*)""", @"$1$1\"""), @"\\+$", "$0$0") + "\"";
 		}
 	}
 }

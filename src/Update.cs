@@ -125,8 +125,10 @@ namespace RingfallSetup {
 		/// <summary>The folder Setup actually works in, given what the picker came back with.</summary>
 		public static string InstallFolderFor(string picked) {
 			// For example, picking D:\Games gives D:\Games\Ringfall. Picking D:\Games\ringfall is
-			// kept as is, because the leaf match ignores case.
-			picked = Path.GetFullPath(picked).TrimEnd('\\');
+			// kept as is, because the leaf match ignores case. A drive root such as D:\ keeps its
+			// backslash, so it gives D:\Ringfall.
+			picked = Path.GetFullPath(picked);
+			if (picked.Length > Path.GetPathRoot(picked).Length) picked = picked.TrimEnd('\\');
 			string leaf = Path.GetFileName(picked);
 			return string.Equals(leaf, "Ringfall", StringComparison.OrdinalIgnoreCase)
 				? picked : Path.Combine(picked, "Ringfall");
@@ -137,8 +139,9 @@ namespace RingfallSetup {
 			if (InstalledVersion(dir) != null) return null; // an install is always usable, and updatable
 			try {
 				if (Directory.Exists(dir)) {
-					// Any entry rejects the folder, including hidden files and empty subfolders.
-					if (Directory.GetFileSystemEntries(dir).Length > 0)
+					// Any entry rejects the folder, including hidden files and empty subfolders, but
+					// not the .new folder of a failed install, which Install clears first.
+					if (Directory.GetFileSystemEntries(dir).Length > (Directory.Exists(Path.Combine(dir, ".new")) ? 1 : 0))
 						return "That folder has other files in it. Pick an empty or new folder.";
 					// Probe: empty folders under a protected Program Files are still not writable.
 					string probe = Path.Combine(dir, ".ringfall-probe");
@@ -345,7 +348,7 @@ namespace RingfallSetup {
 			Directory.CreateDirectory(dir);
 			// This repeats FolderProblem's rule at install time, since the folder could have
 			// changed after it was checked.
-			if (fresh && Directory.GetFileSystemEntries(dir).Length > 0)
+			if (fresh && Directory.GetFileSystemEntries(dir).Length > (Directory.Exists(Path.Combine(dir, ".new")) ? 1 : 0))
 				throw new SetupException("The folder " + dir + " already has other files in it, so Setup won't install there.");
 
 			string staged = Path.Combine(dir, ".new");

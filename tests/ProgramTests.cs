@@ -10,18 +10,28 @@ namespace RingfallSetup.Tests {
 	public class ProgramTests {
 		[Fact]
 		public void TheInstalledCopyHandsOverToATempCopyThatRemovesTheInstall() {
+			// The Apps entry's quiet uninstall command, as mono runs it. A links value is written
+			// as the shell parses it: "\\" before the closing quote is one backslash.
+			bool Uninstalls(Case k, string links) {
+				Assert.Equal(0, k.Run("/quiet", "/agree"));
+				var p = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(k.Dir, "RingfallSetup.exe") + "\" /uninstall /quiet \"/log=" + k.Log + "\" \"/links=" + links + "\" /regname=" + k.Name) { UseShellExecute = false });
+				Assert.True(p.WaitForExit(30000));
+				Assert.Equal(0, p.ExitCode);
+				return Env.Wait(() => !Directory.Exists(k.Dir) && k.Logged.EndsWith("DONE exit=0\r\n"), 30);
+			}
 			var c = new Case();
-			Assert.Equal(0, c.Run("/quiet", "/agree"));
-			// The Apps entry's quiet uninstall command, as mono runs it.
-			var p = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(c.Dir, "RingfallSetup.exe") + "\" /uninstall /quiet \"/log=" + c.Log + "\" \"/links=" + c.Links + "\" /regname=" + c.Name) { UseShellExecute = false });
-			Assert.True(p.WaitForExit(30000));
-			Assert.Equal(0, p.ExitCode);
-			Assert.True(Env.Wait(() => !Directory.Exists(c.Dir) && c.Logged.EndsWith("DONE exit=0\r\n"), 30));
+			Assert.True(Uninstalls(c, c.Links));
 			string copy = Path.Combine(Path.GetTempPath(), "Ringfall Setup");
 			Assert.Contains("handed over to " + copy, c.Logged);
 			Assert.Contains("/dir=" + c.Dir + " /relocated", c.Logged);
 			Assert.Contains("removed " + c.Dir, c.Logged);
 			Assert.False(File.Exists(c.StartLink));
+
+			// A forwarded value with a space that ends in a backslash keeps its backslash, and
+			// the /dir= and /relocated after it stay apart.
+			var d = new Case();
+			Assert.True(Uninstalls(d, d.Links + " x\\\\"));
+			Assert.Contains("/links=" + d.Links + " x\\ /regname=" + d.Name + " /dir=" + d.Dir + " /relocated", d.Logged);
 		}
 
 		[Fact]

@@ -3,6 +3,8 @@
  * refusals and failures they rest on.
  */
 using System.IO;
+using System.IO.Compression;
+using System.Text.RegularExpressions;
 using Microsoft.Win32;
 using Xunit;
 
@@ -98,6 +100,19 @@ namespace RingfallSetup.Tests {
 			Assert.Equal(1, c.Run("/quiet", "/agree", "/source=http://127.0.0.1:1/"));
 			Assert.Contains(Core.Offline, c.Logged);
 			Assert.False(Directory.Exists(c.Dir));
+
+			// A download without the game fails after it is unpacked into .new; trying again into
+			// the same folder then installs.
+			string nogame = Path.Combine(Env.Root, "rel", "nogame"), zip = Path.Combine(nogame, "Ringfall-1.0.0.zip");
+			Directory.CreateDirectory(nogame);
+			File.Copy(Path.Combine(Env.Root, "rel", "Ringfall-1.0.0.zip"), zip, true);
+			using (var z = new ZipArchive(File.Open(zip, FileMode.Open), ZipArchiveMode.Update)) z.GetEntry("Ringfall/Ringfall.exe").Delete();
+			byte[] data = File.ReadAllBytes(zip);
+			string sha = System.BitConverter.ToString(System.Security.Cryptography.SHA256.Create().ComputeHash(data)).Replace("-", "").ToLowerInvariant();
+			File.WriteAllText(Path.Combine(nogame, "latest.json"), Regex.Replace(Regex.Replace(json, "[0-9a-f]{64}", sha), "\"size\": [0-9]+", "\"size\": " + data.Length));
+			Assert.Equal(1, c.Run("/quiet", "/agree", "/source=" + Env.Source + "nogame/"));
+			Assert.Contains("The download didn't have the game in it", c.Logged);
+			Assert.Equal(0, c.Run("/quiet", "/agree"));
 		}
 	}
 }
