@@ -346,12 +346,12 @@ namespace RingfallSetup {
 			// desktop shortcut.
 			bool fresh = InstalledVersion(dir) == null;
 			Directory.CreateDirectory(dir);
+			string staged = Path.Combine(dir, ".new");
 			// This repeats FolderProblem's rule at install time, since the folder could have
 			// changed after it was checked.
-			if (fresh && Directory.GetFileSystemEntries(dir).Length > (Directory.Exists(Path.Combine(dir, ".new")) ? 1 : 0))
+			if (fresh && Directory.GetFileSystemEntries(dir).Length > (Directory.Exists(staged) ? 1 : 0))
 				throw new SetupException("The folder " + dir + " already has other files in it, so Setup won't install there.");
 
-			string staged = Path.Combine(dir, ".new");
 			// A .new folder left by an interrupted run is cleared first.
 			if (Directory.Exists(staged)) Directory.Delete(staged, true);
 			Directory.CreateDirectory(staged);

@@ -10,9 +10,9 @@ namespace RingfallSetup.Tests {
 	public class ProgramTests {
 		[Fact]
 		public void TheInstalledCopyHandsOverToATempCopyThatRemovesTheInstall() {
-			// The Apps entry's quiet uninstall command, as mono runs it. A links value is written
-			// as the shell parses it: "\\" before the closing quote is one backslash.
-			bool Uninstalls(Case k, string links) {
+			// Installs, then runs the Apps entry's quiet uninstall command as mono runs it. A links
+			// value is written as the shell parses it: "\\" before the closing quote is one backslash.
+			bool InstallsAndRemovesFromTheInstalledCopy(Case k, string links) {
 				Assert.Equal(0, k.Run("/quiet", "/agree"));
 				var p = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(k.Dir, "RingfallSetup.exe") + "\" /uninstall /quiet \"/log=" + k.Log + "\" \"/links=" + links + "\" /regname=" + k.Name) { UseShellExecute = false });
 				Assert.True(p.WaitForExit(30000));
@@ -20,7 +20,7 @@ namespace RingfallSetup.Tests {
 				return Env.Wait(() => !Directory.Exists(k.Dir) && k.Logged.EndsWith("DONE exit=0\r\n"), 30);
 			}
 			var c = new Case();
-			Assert.True(Uninstalls(c, c.Links));
+			Assert.True(InstallsAndRemovesFromTheInstalledCopy(c, c.Links));
 			string copy = Path.Combine(Path.GetTempPath(), "Ringfall Setup");
 			Assert.Contains("handed over to " + copy, c.Logged);
 			Assert.Contains("/dir=" + c.Dir + " /relocated", c.Logged);
@@ -30,7 +30,7 @@ namespace RingfallSetup.Tests {
 			// A forwarded value with a space that ends in a backslash keeps its backslash, and
 			// the /dir= and /relocated after it stay apart.
 			var d = new Case();
-			Assert.True(Uninstalls(d, d.Links + " x\\\\"));
+			Assert.True(InstallsAndRemovesFromTheInstalledCopy(d, d.Links + " x\\\\"));
 			Assert.Contains("/links=" + d.Links + " x\\ /regname=" + d.Name + " /dir=" + d.Dir + " /relocated", d.Logged);
 		}
 
