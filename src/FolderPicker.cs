@@ -20,12 +20,11 @@ namespace RingfallSetup {
 				dialog.SetOptions(0x860); // FOS_PICKFOLDERS | FOS_FORCEFILESYSTEM | FOS_PATHMUSTEXIST
 				dialog.SetTitle(title);
 				dialog.SetOkButtonLabel("Choose this folder");
-				// A start folder is applied only when it exists, and the value held in shellItem
-				// is passed as the interface id requested.
+				// A start folder is applied only when it exists, asked for as an IShellItem.
 				if (start != null && Directory.Exists(start)) {
-					Guid shellItem = new Guid("43826D1E-E718-42EE-BC55-A1E261C37BFE");
+					Guid iid = typeof(IShellItem).GUID;
 					IShellItem folder;
-					SHCreateItemFromParsingName(start, IntPtr.Zero, ref shellItem, out folder);
+					SHCreateItemFromParsingName(start, IntPtr.Zero, ref iid, out folder);
 					dialog.SetFolder(folder);
 				}
 				// Any nonzero result from Show, which is what cancelling gives, returns null.
