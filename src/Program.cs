@@ -19,9 +19,9 @@ namespace RingfallSetup {
 	static class Program {
 		public const string SetupVersion = "1.0";
 
-		// .NET Framework doesn't always turn TLS 1.2 on by itself, so Setup asks for it.
 		[System.STAThread]
 		static int Main(string[] args) {
+			// .NET Framework doesn't always turn TLS 1.2 on by itself, so Setup asks for it.
 			System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
 			Options o = Options.Parse(args);
 			Core.O = o;
